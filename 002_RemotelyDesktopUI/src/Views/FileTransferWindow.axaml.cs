@@ -23,8 +23,8 @@ public partial class FileTransferWindow : Window
         {
             // When FrameSize is known, it includes borders and title bar, so the outer frame ends
             // at the working area's corner.
-            var x = Screens.Primary.WorkingArea.Right - FrameSize?.Width ?? Width;
-            var y = Screens.Primary.WorkingArea.Bottom - FrameSize?.Height ?? Height;
+            var x = Screens.Primary.WorkingArea.Right - (FrameSize?.Width ?? Width);
+            var y = Screens.Primary.WorkingArea.Bottom - (FrameSize?.Height ?? Height);
 
             Position = new((int)x, (int)y);
         }
