@@ -11,23 +11,22 @@ passed=0
 failed=0
 status=0
 
-if [ -d tests/AgentTray.Tests ]; then
-    runner="$(find ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48 -name xunit.console.exe | head -n 1)"
-    tray_out="$(mktemp)"
-    MONO_IOMAP=all xvfb-run -a mono "$runner" tests/AgentTray.Tests/bin/Debug/net48/AgentTray.Tests.dll -noshadow -parallel none 2>&1 | tee "$tray_out"
-    [ "${PIPESTATUS[0]}" -eq 0 ] || status=1
-    # xunit.console closes with "=== TEST EXECUTION SUMMARY ===" and "Total: N, Errors: N, Failed: N, Skipped: N".
-    summary="$(grep -E 'Total: [0-9]+, Errors: [0-9]+, Failed: [0-9]+' "$tray_out" | tail -n 1)"
-    if [ -z "$summary" ]; then
-        status=1
-    else
-        total="$(sed -E 's/.*Total: ([0-9]+).*/\1/' <<<"$summary")"
-        errors="$(sed -E 's/.*Errors: ([0-9]+).*/\1/' <<<"$summary")"
-        tray_failed="$(sed -E 's/.*Failed: ([0-9]+).*/\1/' <<<"$summary")"
-        skipped="$(sed -E 's/.*Skipped: ([0-9]+).*/\1/' <<<"$summary")"
-        passed=$((passed + total - tray_failed - skipped))
-        failed=$((failed + tray_failed + errors))
-    fi
+runner="$(find ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48 -name xunit.console.exe | head -n 1)"
+tray_out="$(mktemp)"
+# The tray keeps its state under XDG_DATA_HOME: a new folder for each run.
+XDG_DATA_HOME="$(mktemp -d)" xvfb-run -a mono "$runner" tests/AgentTray.Tests/bin/Debug/net48/AgentTray.Tests.dll -noshadow -parallel none 2>&1 | tee "$tray_out"
+[ "${PIPESTATUS[0]}" -eq 0 ] || status=1
+# xunit.console closes with "=== TEST EXECUTION SUMMARY ===" and "Total: N, Errors: N, Failed: N, Skipped: N".
+summary="$(grep -E 'Total: [0-9]+, Errors: [0-9]+, Failed: [0-9]+' "$tray_out" | tail -n 1)"
+if [ -z "$summary" ]; then
+    status=1
+else
+    total="$(sed -E 's/.*Total: ([0-9]+).*/\1/' <<<"$summary")"
+    errors="$(sed -E 's/.*Errors: ([0-9]+).*/\1/' <<<"$summary")"
+    tray_failed="$(sed -E 's/.*Failed: ([0-9]+).*/\1/' <<<"$summary")"
+    skipped="$(sed -E 's/.*Skipped: ([0-9]+).*/\1/' <<<"$summary")"
+    passed=$((passed + total - tray_failed - skipped))
+    failed=$((failed + tray_failed + errors))
 fi
 
 ui_out="$(mktemp)"

@@ -22,10 +22,10 @@ internal interface IAgentGateway
     Task<bool> IsConnected();
 
     /// <summary>
-    /// Returns a tuple rather than throwing: Ok and Message report the outcome, and Restarting
-    /// tells the tray whether the install leads to a restart.
+    /// Returns a tuple rather than throwing: ok and mensagem report the outcome, and atualizando on
+    /// a failure tells the tray to open the download itself (Program.AtualizarAgora).
     /// </summary>
-    Task<(bool Ok, string Message, bool Restarting)> InstalarAtualizacao();
+    Task<(bool ok, string mensagem, bool atualizando)> InstalarAtualizacao();
 
     /// <summary>
     /// Progress is reported as text for display.

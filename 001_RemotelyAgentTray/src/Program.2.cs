@@ -274,7 +274,7 @@ internal static class Program
                 s.AddSingleton<IUpdater, NoOpUpdater>();
             });
 
-            var host = builder.Build();
+            using var host = builder.Build();
             Log("Host built.");
 
             try

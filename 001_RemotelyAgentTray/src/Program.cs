@@ -446,11 +446,11 @@ namespace Remotely.Agent.Tray
                 using CancellationTokenSource connectCts = new CancellationTokenSource(TimeSpan.FromSeconds(5.0));
                 // Connecting is capped at 5 seconds, separately from the wait for the reply.
                 await client.ConnectAsync(connectCts.Token);
-                using StreamWriter writer = new StreamWriter(client, leaveOpen: true)
+                using StreamWriter writer = new StreamWriter(client, new UTF8Encoding(false), 1024, leaveOpen: true)
                 {
                     AutoFlush = true
                 };
-                using StreamReader reader = new StreamReader(client, Encoding.UTF8, detectEncodingFromByteOrderMarks: true, -1, leaveOpen: true);
+                using StreamReader reader = new StreamReader(client, Encoding.UTF8, detectEncodingFromByteOrderMarks: true, 1024, leaveOpen: true);
                 TrayIpcRequest request = new TrayIpcRequest
                 {
                     Operation = operation,

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Remotely.Shared.Models;
+using Timer = System.Windows.Forms.Timer;
 
 namespace Remotely.Agent.Tray;
 
@@ -99,7 +100,7 @@ public class SessionsWindow : Form
 		reposition();
 		_chatButton.BringToFront();
 
-		_chat = new ChatPanel(technician: false)
+		_chat = new ChatPanel(localSideIsOperator: false)
 		{
 			Dock = DockStyle.Right,
 			Width = ChatWidth,
