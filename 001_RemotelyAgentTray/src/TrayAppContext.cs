@@ -385,7 +385,7 @@ internal class TrayAppContext : ApplicationContext
             }
             else
             {
-                _mainWindow.Value.BeginInvoke(abrir);
+                _uiMarshal.BeginInvoke(abrir);
             }
             Program.Log("AbrirSessaoPendente: sessao " + parsed.SessionId + " aberta pelo link.");
         }

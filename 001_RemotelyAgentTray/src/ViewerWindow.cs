@@ -71,7 +71,13 @@ public class ViewerWindow : Form
         _chat.MessageSubmitted += async text => await SendChat(text);
         _chat.TypingChanged += async isTyping => await Send("Typing", isTyping);
 
-        _renderPanel.MouseMove += async (_, e) => await SendPointer("MouseMove", null, e.Location);
+        _renderPanel.MouseMove += async (_, e) =>
+        {
+            // The remote cursor's picture follows the pointer.
+            _renderPanel.CursorPosition = e.Location;
+            _renderPanel.Invalidate();
+            await SendPointer("MouseMove", null, e.Location);
+        };
         _renderPanel.MouseDown += async (_, e) =>
         {
             _renderPanel.Focus();

@@ -80,7 +80,7 @@ class ViewerHub(State state, IHubContext<ServiceHub> agents) : Hub
     public async Task<bool> JoinSession(string sessionId, string accessKey, string requesterName, bool jaAutorizado)
     {
         if (!state.Sessions.TryGetValue(sessionId, out var session) || session.AccessKey != accessKey
-            || !state.Devices.TryGetValue(session.DeviceId, out var device) || device.AgentConnectionId is null)
+            || !state.Devices.TryGetValue(session.DeviceId, out var device))
         {
             State.Log($"JoinSession {sessionId}: refused.");
             return false;
@@ -92,7 +92,10 @@ class ViewerHub(State state, IHubContext<ServiceHub> agents) : Hub
         session.ViewerConnectionId = Context.ConnectionId;
         session.Screen = new RemoteScreen(device.MachineName);
         State.Log($"JoinSession {sessionId}: {session.RequesterName} on {device.ConnectCode} (authorised before: {jaAutorizado}).");
-        await agents.Clients.Client(device.AgentConnectionId).SendAsync("RemoteSessionStarted", sessionId, session.RequesterName);
+        if (device.AgentConnectionId is { } agent)
+        {
+            await agents.Clients.Client(agent).SendAsync("RemoteSessionStarted", sessionId, session.RequesterName);
+        }
         await Clients.Caller.SendAsync("CursorChanged", RemoteScreen.Cursor(), 0, 0);
         await SendScreen(session, "joined");
         return true;

@@ -1,0 +1,50 @@
+using Remotely.Agent.Services;
+using Remotely.Agent.Tray;
+using System.IO.Pipes;
+using System.Text;
+using System.Text.Json;
+using Xunit;
+
+namespace AgentTray.Tests;
+
+public class ServiceGatewayTests
+{
+    /// <summary>Answers requests on the service's pipe from a table, recording what it was asked.</summary>
+    private static Task Serve(List<string> asked, Func<TrayIpcRequest, TrayIpcResponse> answer, int requests) => Task.Factory.StartNew(() =>
+    {
+        for (var i = 0; i < requests; i++)
+        {
+            using var pipe = new NamedPipeServerStream("zalrenia_tray", PipeDirection.InOut, 1);
+            pipe.WaitForConnection();
+            using var reader = new StreamReader(pipe, Encoding.UTF8, false, 1024, leaveOpen: true);
+            using var writer = new StreamWriter(pipe, new UTF8Encoding(false), 1024, leaveOpen: true) { AutoFlush = true };
+            var request = JsonSerializer.Deserialize<TrayIpcRequest>(reader.ReadLine())!;
+            asked.Add(request.Operation + ":" + request.Argument);
+            writer.WriteLine(JsonSerializer.Serialize(answer(request)));
+        }
+    }, TaskCreationOptions.LongRunning);
+
+    [Fact]
+    public async Task CallsGoOverThePipeAndABlankCodeFallsBackToThePublishedOne()
+    {
+        File.WriteAllText(Path.Combine(AppContext.BaseDirectory, "ConnectCode.txt"), "555666777\n");
+        var asked = new List<string>();
+        var server = Serve(asked, r => r.Operation switch
+        {
+            "GetConnectCode" => new TrayIpcResponse { Success = true, Value = "" },
+            "EndSession" => new TrayIpcResponse { Success = false },
+            "InstallUpdate" => new TrayIpcResponse { Success = false, Value = "Recusado." },
+            _ => new TrayIpcResponse { Success = true }
+        }, 4);
+        var gateway = new ServiceAgentGateway();
+
+        Assert.Equal("555666777", await gateway.GetConnectCode());
+        await gateway.SendChat("PC", "Olá | tudo bem");
+        Assert.False(await gateway.EndSession("desconhecida"));
+        Assert.Equal((false, "Recusado.", true), await gateway.InstalarAtualizacao());
+        await server;
+
+        Assert.Equal(new[] { "GetConnectCode:", "SendChat:PC|Olá | tudo bem", "EndSession:desconhecida", "InstallUpdate:" }, asked);
+        File.Delete(Path.Combine(AppContext.BaseDirectory, "ConnectCode.txt"));
+    }
+}
