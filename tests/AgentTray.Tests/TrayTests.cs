@@ -121,7 +121,7 @@ public class TrayTests
         var known = true;
         using var api = new TestHttp(new()
         {
-            ["/api/tray/login"] = _ => (200, """{"loginId":"L1","url":"http://localhost:1/login/L1"}"""),
+            ["/api/tray/login"] = _ => (200, """{"loginId":"L1","url":""}"""),
             ["/api/tray/login/L1"] = _ => (200, """{"token":"T","conta":{"nome":"Ana","acessoRemoto":true}}"""),
             ["/api/tray/conta"] = r => known && r.Headers["Authorization"] == "Bearer T" ? (200, """{"nome":"Ana Souza","acessoRemoto":true}""") : (401, "")
         });
