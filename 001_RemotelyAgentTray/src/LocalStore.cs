@@ -36,16 +36,19 @@ internal static class LocalStore
 
     private static Dados Ler()
     {
-        try
+        lock (Lock)
         {
-            return File.Exists(Caminho)
-                ? JsonSerializer.Deserialize<Dados>(File.ReadAllText(Caminho)) ?? new Dados()
-                : new Dados();
-        }
-        catch (Exception ex)
-        {
-            Program.Log("LocalStore: nao consegui ler " + Caminho + ": " + ex.Message);
-            return new Dados();
+            try
+            {
+                return File.Exists(Caminho)
+                    ? JsonSerializer.Deserialize<Dados>(File.ReadAllText(Caminho)) ?? new Dados()
+                    : new Dados();
+            }
+            catch (Exception ex)
+            {
+                Program.Log("LocalStore: nao consegui ler " + Caminho + ": " + ex.Message);
+                return new Dados();
+            }
         }
     }
 
@@ -61,23 +64,11 @@ internal static class LocalStore
         }
     }
 
-    public static string? GetDismissedUpdateVersion()
-    {
-        lock (Lock)
-        {
-            return Ler().VersaoDispensada;
-        }
-    }
+    public static string? GetDismissedUpdateVersion() => Ler().VersaoDispensada;
 
     public static void SetDismissedUpdateVersion(string version) => Alterar(d => d.VersaoDispensada = version);
 
-    public static List<Contato> GetContacts()
-    {
-        lock (Lock)
-        {
-            return Ler().Contatos;
-        }
-    }
+    public static List<Contato> GetContacts() => Ler().Contatos;
 
     public static object SaveContact(string nome, string connectCode)
     {
@@ -99,13 +90,7 @@ internal static class LocalStore
 
     public static void DeleteContact(string id) => Alterar(d => d.Contatos.RemoveAll(c => c.Id == id));
 
-    public static List<Conexao> GetHistory()
-    {
-        lock (Lock)
-        {
-            return Ler().Historico;
-        }
-    }
+    public static List<Conexao> GetHistory() => Ler().Historico;
 
     public static void AddHistoryEntry(string connectCode, string nome, string direcao) => Alterar(d =>
     {
