@@ -13,8 +13,9 @@ status=0
 
 runner="$(find ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48 -name xunit.console.exe | head -n 1)"
 tray_out="$(mktemp)"
-# The tray keeps its state under XDG_DATA_HOME: a new folder for each run.
-XDG_DATA_HOME="$(mktemp -d)" xvfb-run -a mono "$runner" tests/AgentTray.Tests/bin/Debug/net48/AgentTray.Tests.dll -noshadow -parallel none 2>&1 | tee "$tray_out"
+# The tray keeps its state under XDG_DATA_HOME: a new folder for each run. A hung run ends
+# after 15 minutes and fails.
+XDG_DATA_HOME="$(mktemp -d)" timeout 900 xvfb-run -a mono "$runner" tests/AgentTray.Tests/bin/Debug/net48/AgentTray.Tests.dll -noshadow -parallel none 2>&1 | tee "$tray_out"
 [ "${PIPESTATUS[0]}" -eq 0 ] || status=1
 # xunit.console closes with "=== TEST EXECUTION SUMMARY ===" and "Total: N, Errors: N, Failed: N, Skipped: N".
 summary="$(grep -E 'Total: [0-9]+, Errors: [0-9]+, Failed: [0-9]+' "$tray_out" | tail -n 1)"
@@ -30,7 +31,7 @@ else
 fi
 
 ui_out="$(mktemp)"
-dotnet test tests/DesktopUI.Tests/DesktopUI.Tests.csproj --no-build -nologo 2>&1 | tee "$ui_out"
+timeout 900 dotnet test tests/DesktopUI.Tests/DesktopUI.Tests.csproj --no-build -nologo 2>&1 | tee "$ui_out"
 [ "${PIPESTATUS[0]}" -eq 0 ] || status=1
 summary="$(grep -E 'Failed: +[0-9]+, Passed: +[0-9]+' "$ui_out" | tail -n 1)"
 if [ -z "$summary" ]; then
