@@ -114,8 +114,8 @@ public class ViewerWindow : Form
         connection.On<float, float, float, float, byte[]>("ScreenFrame", OnScreenFrame);
         connection.On<byte[], int, int>("CursorChanged", (png, hotX, hotY) => OnUi(() =>
         {
-            using var stream = new MemoryStream(png);
-            _renderPanel.CursorImage = new Bitmap(stream);
+            // GDI+ reads a bitmap's stream for the bitmap's whole life, so the stream stays open.
+            _renderPanel.CursorImage = new Bitmap(new MemoryStream(png));
             _renderPanel.CursorHotSpot = new Point(hotX, hotY);
         }));
         connection.On<string, string>("ChatMessage", (sender, text) => OnUi(() =>

@@ -1,3 +1,4 @@
+// Plain stand-in for the remote-access server's hubs (shared/DESIGN.md section 5): the agent's and the viewer's.
 using Microsoft.AspNetCore.SignalR;
 
 /// <summary>The agent's hub: each tray that hosts the agent connects here.</summary>

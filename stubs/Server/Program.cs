@@ -171,6 +171,7 @@ class State
     public RemoteSession? SessionByViewer(string connectionId) =>
         Sessions.Values.FirstOrDefault(s => s.ViewerConnectionId == connectionId);
 
+    /// <summary>Stands in for the sign-in only: it sells no plan, so no account has one or unattended access.</summary>
     public string SignIn(string empresa)
     {
         var token = NewKey(32);
@@ -179,10 +180,10 @@ class State
             "usuario@" + empresa + ".example",
             char.ToUpperInvariant(empresa[0]) + empresa[1..],
             empresa,
-            "pro",
-            "Profissional",
+            Plano: string.Empty,
+            PlanoNome: string.Empty,
             "admin",
-            AcessoRemoto: true);
+            AcessoRemoto: false);
         return token;
     }
 

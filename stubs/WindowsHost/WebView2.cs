@@ -21,15 +21,11 @@ namespace Microsoft.Web.WebView2.Core
 
     public class CoreWebView2Environment
     {
-        private CoreWebView2Environment(string? userDataFolder) => UserDataFolder = userDataFolder;
-
-        public string? UserDataFolder { get; }
-
         public static Task<CoreWebView2Environment> CreateAsync(
             string? browserExecutableFolder = null,
             string? userDataFolder = null,
             CoreWebView2EnvironmentOptions? options = null) =>
-            Task.FromResult(new CoreWebView2Environment(userDataFolder));
+            Task.FromResult(new CoreWebView2Environment());
     }
 
     public class CoreWebView2WebMessageReceivedEventArgs : EventArgs
@@ -48,8 +44,6 @@ namespace Microsoft.Web.WebView2.Core
 
         public event EventHandler<CoreWebView2WebMessageReceivedEventArgs>? WebMessageReceived;
 
-        public string Source { get; private set; } = "about:blank";
-
         public void SetVirtualHostNameToFolderMapping(string hostName, string folderPath, CoreWebView2HostResourceAccessKind accessKind) =>
             _folders[hostName] = folderPath;
 
@@ -62,11 +56,7 @@ namespace Microsoft.Web.WebView2.Core
                 : uri;
         }
 
-        public void Navigate(string uri)
-        {
-            Source = uri;
-            Navigated?.Invoke(uri);
-        }
+        public void Navigate(string uri) => Navigated?.Invoke(uri);
 
         public void PostWebMessageAsJson(string webMessageAsJson)
         {

@@ -4,6 +4,7 @@ using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Markup.Xaml;
+using Avalonia.Threading;
 
 namespace Remotely.Desktop.UI.Views;
 
@@ -35,11 +36,15 @@ public partial class PromptForAccessWindow : Window
 
     private void Window_PropertyChanged(object? sender, AvaloniaPropertyChangedEventArgs e)
     {
-        // Undo any minimize at once, so the prompt stays in view until answered.
+        // Undo any minimize at once, so the prompt stays in view until answered. Posted, so the
+        // restore runs after Avalonia has handled the minimize and the window is drawn again.
         if (e.Property == WindowStateProperty && WindowState == WindowState.Minimized)
         {
-            WindowState = WindowState.Normal;
-            Topmost = true;
+            Dispatcher.UIThread.Post(() =>
+            {
+                WindowState = WindowState.Normal;
+                Topmost = true;
+            });
         }
     }
 }
