@@ -5,6 +5,8 @@ set -uo pipefail
 root="$(cd "$(dirname "$0")/.." && pwd)"
 cd "$root"
 bash scripts/setup.sh || exit 1
+# The solution build also makes the server stand-in (stubs/Server) that the tray suite starts on a
+# free localhost port.
 dotnet build RemotelyAgent.sln -nologo -v q || { echo "build failed"; exit 1; }
 
 passed=0

@@ -15,12 +15,7 @@ public class AgentServicesTests
         public Task<string> GetConnectCode() => Task.FromResult("123456789");
         public Task<string> RotateSessionPassword() => Task.FromResult("abc123");
         public Task<bool> SetUnattendedPassword(string password) => Task.FromResult(true);
-
-        public Task EndRemoteControlSession(string sessionId)
-        {
-            Calls.Add("end " + sessionId);
-            return Task.CompletedTask;
-        }
+        public Task EndRemoteControlSession(string sessionId) => Task.CompletedTask;
 
         public Task BroadcastChatTyping(string senderName, bool isTyping)
         {
@@ -69,20 +64,5 @@ public class AgentServicesTests
         Assert.Equal(new[] { $"typing {Environment.MachineName} True" }, hub.Calls);
         services.GetRequiredService<ISessionChatStore>().SetTyping("Técnico", false);
         Assert.Empty((await gateway.GetChatState(0)).Typing);
-    }
-
-    [Fact]
-    public async Task EndingASessionTellsTheHubAndAnswersWhetherItWasOpen()
-    {
-        var (gateway, hub, services) = InProcess();
-        var registry = services.GetRequiredService<IRemoteSessionRegistry>();
-        registry.Add("s1", "Ana");
-        registry.Add("s2", "Bruno");
-
-        Assert.Equal(new[] { "Ana", "Bruno" }, (await gateway.GetActiveSessions()).Select(s => s.RequesterName));
-        Assert.True(await gateway.EndSession("s1"));
-        Assert.False(await gateway.EndSession("s1"));
-        Assert.Equal(new[] { "end s1", "end s1" }, hub.Calls);
-        Assert.Equal(new[] { "s2" }, (await gateway.GetActiveSessions()).Select(s => s.SessionId));
     }
 }

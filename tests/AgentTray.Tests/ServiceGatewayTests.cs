@@ -12,11 +12,12 @@ public class ServiceGatewayTests
     private static NamedPipeServerStream Listen() => new("zalrenia_tray", PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances);
 
     /// <summary>
-    /// Answers requests on the service's pipe from a table, recording what it was asked. As a service
-    /// does, the next instance listens before the answered one closes: under Mono a call that
-    /// reaches a closing instance is lost.
+    /// Answers requests on the service's pipe from a table, recording what it was asked; a probe
+    /// (a connection that sends nothing) counts as one of the connections. As a service does, the
+    /// next instance listens before the answered one closes: under Mono a call that reaches a
+    /// closing instance is lost.
     /// </summary>
-    private static Task Serve(List<string> asked, Func<TrayIpcRequest, TrayIpcResponse> answer, int requests) => Task.Factory.StartNew(() =>
+    internal static Task Serve(List<string> asked, Func<TrayIpcRequest, TrayIpcResponse> answer, int requests) => Task.Factory.StartNew(() =>
     {
         var next = Listen();
         for (var i = 0; i < requests; i++)
@@ -26,7 +27,11 @@ public class ServiceGatewayTests
             next = Listen();
             using var reader = new StreamReader(pipe, Encoding.UTF8, false, 1024, leaveOpen: true);
             using var writer = new StreamWriter(pipe, new UTF8Encoding(false), 1024, leaveOpen: true) { AutoFlush = true };
-            var request = JsonSerializer.Deserialize<TrayIpcRequest>(reader.ReadLine())!;
+            if (reader.ReadLine() is not { } line)
+            {
+                continue;
+            }
+            var request = JsonSerializer.Deserialize<TrayIpcRequest>(line)!;
             asked.Add(request.Operation + ":" + request.Argument);
             writer.WriteLine(JsonSerializer.Serialize(answer(request)));
         }

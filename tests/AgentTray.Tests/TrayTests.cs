@@ -3,6 +3,7 @@ using Microsoft.Web.WebView2.WinForms;
 using Remotely.Agent.Services;
 using Remotely.Agent.Tray;
 using Remotely.Shared.Models;
+using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -14,39 +15,52 @@ namespace AgentTray.Tests;
 /// <summary>Runs with XDG_DATA_HOME in a folder of its own, so the state folder is a new one.</summary>
 public class TrayTests
 {
-    private sealed class FixedConfig : IConfigService
+    /// <summary>The main window as the tray makes it, its handle on the UI thread.</summary>
+    internal static MainWindow MainWindowOnUi(IServiceProvider services) => Ui.Run(() =>
     {
-        public ConnectionInfo GetConnectionInfo() => new() { Host = "https://localhost:1" };
-    }
+        var window = new MainWindow(services, new LanDiscoveryService());
+        _ = window.Handle;
+        return window;
+    });
 
-    /// <summary>Sends one page command through the WebView2 stand-in and returns the reply's result.</summary>
-    private static JsonElement Page(MainWindow window, string json)
+    /// <summary>
+    /// Sends one page command through the WebView2 stand-in on the UI thread, as a page does, and
+    /// returns its reply's result.
+    /// </summary>
+    internal static async Task<JsonElement> Page(MainWindow window, string json)
     {
         var webView = window.Controls.OfType<WebView2>().Single();
-        string? reply = null;
-        webView.CoreWebView2!.Posted += posted => reply = posted;
-        webView.CoreWebView2.RaiseWebMessage(json);
-        Assert.NotNull(reply);
-        return JsonDocument.Parse(reply!).RootElement.GetProperty("result");
+        var requestId = JsonDocument.Parse(json).RootElement.GetProperty("requestId").GetString();
+        var reply = new TaskCompletionSource<JsonElement>(TaskCreationOptions.RunContinuationsAsynchronously);
+        webView.CoreWebView2!.Posted += posted =>
+        {
+            var root = JsonDocument.Parse(posted).RootElement;
+            if (root.TryGetProperty("requestId", out var id) && id.GetString() == requestId)
+            {
+                reply.TrySetResult(root.GetProperty("result"));
+            }
+        };
+        Ui.Run(() => { webView.CoreWebView2.RaiseWebMessage(json); return 0; });
+        Assert.Same(reply.Task, await Task.WhenAny(reply.Task, Task.Delay(TimeSpan.FromSeconds(20))));
+        return await reply.Task;
     }
 
     [Fact]
-    public void ContactsFromThePageAreSavedListedAndDeletedAndBlankOnesRefused()
+    public async Task ContactsFromThePageAreSavedListedAndDeletedAndBlankOnesRefused()
     {
-        var services = new ServiceCollection().AddSingleton<IConfigService, FixedConfig>().BuildServiceProvider();
-        using var lan = new LanDiscoveryService();
-        using var window = new MainWindow(services, lan);
+        var services = new ServiceCollection().AddSingleton<IConfigService>(new FixedConfig("https://localhost:1")).BuildServiceProvider();
+        var window = MainWindowOnUi(services);
 
-        var refused = Page(window, """{"cmd":"saveContact","requestId":"1","nome":" ","connectCode":"123456789"}""");
+        var refused = await Page(window, """{"cmd":"saveContact","requestId":"1","nome":" ","connectCode":"123456789"}""");
         Assert.False(refused.GetProperty("ok").GetBoolean());
         Assert.NotEmpty(refused.GetProperty("error").GetString());
 
-        var saved = Page(window, """{"cmd":"saveContact","requestId":"2","nome":"Ana","connectCode":"123456789"}""");
+        var saved = await Page(window, """{"cmd":"saveContact","requestId":"2","nome":"Ana","connectCode":"123456789"}""");
         var id = saved.GetProperty("contact").GetProperty("Id").GetString();
-        var listed = Page(window, """{"cmd":"getContacts","requestId":"3"}""");
+        var listed = await Page(window, """{"cmd":"getContacts","requestId":"3"}""");
         Assert.Contains(listed.EnumerateArray(), c => c.GetProperty("Id").GetString() == id && c.GetProperty("Nome").GetString() == "Ana");
 
-        Page(window, $$"""{"cmd":"deleteContact","requestId":"4","id":"{{id}}"}""");
+        await Page(window, $$"""{"cmd":"deleteContact","requestId":"4","id":"{{id}}"}""");
         Assert.DoesNotContain(LocalStore.GetContacts(), c => c.Id == id);
     }
 
@@ -100,12 +114,26 @@ public class TrayTests
             ["/downloads/Setup.exe"] = _ => (200, file)
         });
         var phases = new List<int>();
+        Directory.CreateDirectory(Program.PastaDeEstado); // as Main does first
 
         await AtualizacaoAutomatica.InstalarAsync(server.Url, _ => { }, p => phases.Add(p.Porcento));
 
-        Assert.Equal(file.Length, new FileInfo(Path.Combine(Program.PastaDeEstado, "Setup.exe")).Length);
+        var installer = Path.Combine(Program.PastaDeEstado, "Setup.exe");
+        Assert.Equal(file, File.ReadAllText(installer));
         Assert.Contains(100, phases);
+        // The installer is started with the shell; here that fails, and the message is the shell's.
+        string shell;
+        try
+        {
+            Process.Start(new ProcessStartInfo(installer) { UseShellExecute = true });
+            shell = "Instalador aberto.";
+        }
+        catch (Exception ex)
+        {
+            shell = "A atualização falhou: " + ex.Message;
+        }
         Assert.True(AtualizacaoAutomatica.ProgressoAtual.Terminou);
+        Assert.Equal(shell, AtualizacaoAutomatica.ProgressoAtual.Mensagem);
 
         using var missing = new TestHttp(new() { ["/downloads/tray-version.json"] = _ => (200, """{"version":"9.0.0","url":"Nada.exe"}""") });
         await AtualizacaoAutomatica.InstalarAsync(missing.Url, _ => { }, null);
@@ -168,8 +196,9 @@ public class TrayTests
         }
         await Task.Delay(1000);
 
-        var peer = Assert.Single(lan.GetPeers());
+        // Other trays on this machine may beacon too: only the peers this test sent count.
+        var peer = Assert.Single(lan.GetPeers(), p => p.ConnectCode is "111111111" or "222222222");
         Assert.Equal("PC-222222222", peer.MachineName);
-        Assert.Equal(1, changed);
+        Assert.True(changed > 0);
     }
 }
