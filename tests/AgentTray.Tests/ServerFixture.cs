@@ -26,10 +26,7 @@ public sealed class ServerFixture : IDisposable
 
     public ServerFixture()
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
+        var port = TestHttp.FreePort();
         Url = $"http://localhost:{port}";
 
         var root = AppContext.BaseDirectory;
@@ -154,4 +151,6 @@ internal static class Ui
     }
 
     public static T Run<T>(Func<T> func) => (T)Marshal.Invoke(func);
+
+    public static void Run(Action action) => Marshal.Invoke(action);
 }

@@ -78,7 +78,7 @@ public class ServerTests(ServerFixture server)
 
         // The middle of the panel is the middle of the 1280x720 remote screen.
         await server.WaitForLog(line => Regex.IsMatch(line, "MouseDown button 0 at 6(39|40),3(59|60)$"));
-        Ui.Run(() => { viewer.Close(); return 0; });
+        Ui.Run(viewer.Close);
     }
 
     [Fact]
@@ -94,7 +94,7 @@ public class ServerTests(ServerFixture server)
 
         await Wait.Until(async () => (await gateway.GetActiveSessions()).Count == 0);
         await Wait.Until(() => Ui.Run(() => viewer.Controls.OfType<Label>().Single().Text) == "A sessão foi encerrada.");
-        Ui.Run(() => { viewer.Close(); return 0; });
+        Ui.Run(viewer.Close);
     }
 
     [Fact]

@@ -13,17 +13,23 @@ internal sealed class TestHttp : IDisposable
     public TestHttp(Dictionary<string, Func<HttpListenerRequest, (int Status, string Body)>> routes)
     {
         _routes = routes;
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        Url = $"http://localhost:{port}";
+        Url = $"http://localhost:{FreePort()}";
         _listener.Prefixes.Add(Url + "/");
         _listener.Start();
         _ = Serve();
     }
 
     public string Url { get; }
+
+    /// <summary>A localhost port that nothing listens on now.</summary>
+    public static int FreePort()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        return port;
+    }
 
     private async Task Serve()
     {

@@ -40,7 +40,7 @@ public class TrayTests
                 reply.TrySetResult(root.GetProperty("result"));
             }
         };
-        Ui.Run(() => { webView.CoreWebView2.RaiseWebMessage(json); return 0; });
+        Ui.Run(() => webView.CoreWebView2.RaiseWebMessage(json));
         Assert.Same(reply.Task, await Task.WhenAny(reply.Task, Task.Delay(TimeSpan.FromSeconds(20))));
         return await reply.Task;
     }
