@@ -21,6 +21,9 @@ public class ChatPanel : UserControl
     private readonly TextBox _input;
     private readonly Label _typingLabel;
     private readonly Label _emptyHint;
+    // One font each for every header and system line, disposed with the panel.
+    private readonly Font _smallFont;
+    private readonly Font _smallItalicFont;
     private readonly bool _localSideIsOperator;
     private readonly Dictionary<string, DateTime> _typing = new(StringComparer.OrdinalIgnoreCase);
     private readonly System.Windows.Forms.Timer _typingTimer = new() { Interval = 1000 };
@@ -32,6 +35,8 @@ public class ChatPanel : UserControl
     {
         _localSideIsOperator = localSideIsOperator;
         BackColor = Background;
+        _smallFont = new Font(Font.FontFamily, 7.5f);
+        _smallItalicFont = new Font(Font.FontFamily, 7.5f, FontStyle.Italic);
 
         var inputBar = new Panel
         {
@@ -258,6 +263,8 @@ public class ChatPanel : UserControl
         if (disposing)
         {
             _typingTimer.Dispose();
+            _smallFont.Dispose();
+            _smallItalicFont.Dispose();
         }
         base.Dispose(disposing);
     }
@@ -429,7 +436,7 @@ public class ChatPanel : UserControl
         {
             Text = $"{message.Text}   {message.SentAt:HH:mm}",
             ForeColor = Muted,
-            Font = new Font(Font.FontFamily, 7.5f, FontStyle.Italic),
+            Font = _smallItalicFont,
             AutoSize = false,
             Width = width,
             Height = 26,
@@ -448,7 +455,7 @@ public class ChatPanel : UserControl
         {
             Text = $"{message.SenderName}   {message.SentAt:HH:mm}",
             ForeColor = Muted,
-            Font = new Font(Font.FontFamily, 7.5f),
+            Font = _smallFont,
             AutoSize = false,
             Height = 15,
             Width = width,

@@ -577,7 +577,8 @@ public class MainWindow : Form
 
     private void PushLanDevices()
     {
-        if (!_webViewReady || _webView?.CoreWebView2 is null)
+        // Discovery raises this on its own thread, so CoreWebView2 is read only on the UI thread.
+        if (!_webViewReady)
         {
             return;
         }
@@ -593,7 +594,7 @@ public class MainWindow : Form
 
             BeginInvoke(new System.Action(() =>
             {
-                _webView.CoreWebView2.PostWebMessageAsJson(payload);
+                _webView.CoreWebView2?.PostWebMessageAsJson(payload);
             }));
         }
         catch

@@ -152,7 +152,15 @@ internal static class Program
 
             if (File.Exists("ConnectionInfo.json"))
             {
-                var local = JsonSerializer.Deserialize<ConnectionInfo>(File.ReadAllText("ConnectionInfo.json"));
+                ConnectionInfo? local = null;
+                try
+                {
+                    local = JsonSerializer.Deserialize<ConnectionInfo>(File.ReadAllText("ConnectionInfo.json"));
+                }
+                catch (JsonException)
+                {
+                    // A corrupt or empty local file is replaced by the installed one below.
+                }
                 // DeviceIDs are compared case-insensitively; a match leaves the local file
                 // untouched.
                 if (local is not null && string.Equals(local.DeviceID, instalado.DeviceID, StringComparison.OrdinalIgnoreCase))

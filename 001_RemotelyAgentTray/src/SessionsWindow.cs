@@ -446,9 +446,15 @@ public class SessionsWindow : Form
 			return;
 		}
 
-		// Unlike EndAllAndHide this call is not wrapped, so a failure here goes up through the
-		// async click handler.
-		await Program.Agent.EndSession(session.SessionId);
+		// As in EndAllAndHide a failure is logged, so it never leaves the async click handler.
+		try
+		{
+			await Program.Agent.EndSession(session.SessionId);
+		}
+		catch (Exception ex)
+		{
+			Program.Log($"SessionsWindow: could not end session {session.SessionId}: {ex.Message}");
+		}
 		await RefreshSessions();
 	}
 

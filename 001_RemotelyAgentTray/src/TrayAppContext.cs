@@ -450,7 +450,9 @@ internal class TrayAppContext : ApplicationContext
         try
         {
             var state = await Program.Agent.GetChatState(_lastChatId);
-            var messages = state.Messages;
+            // A poll that overlapped another reads the cursor again after its await, so the
+            // messages the other one announced are not announced twice.
+            var messages = state.Messages.Where(x => x.Id > _lastChatId).ToList();
             if (messages.Count == 0)
             {
                 return;
@@ -713,6 +715,7 @@ internal class TrayAppContext : ApplicationContext
         // IsDisposed for any callback that still arrives. The timers stop next, so no tick touches
         // the disposed icon.
         _showWindowWait?.Unregister(null);
+        _abrirSessaoWait?.Unregister(null);
         _uiMarshal.Dispose();
         _pollTimer.Stop();
         _pollTimer.Dispose();

@@ -98,6 +98,37 @@ public class ServerTests(ServerFixture server)
     }
 
     [Fact]
+    public async Task EndingASessionInTheSessionsWindowWhenTheAgentCallFailsIsLogged()
+    {
+        // The session is listed, but the agent never came online, so ending it fails.
+        var services = new ServiceCollection();
+        Register(services);
+        var provider = services.BuildServiceProvider();
+        provider.GetRequiredService<IRemoteSessionRegistry>().Add("s-sem-agente", "Ana");
+        var agent = typeof(Remotely.Agent.Tray.Program).GetProperty("Agent", BindingFlags.Static | BindingFlags.NonPublic)!;
+        agent.SetValue(null, new InProcessAgentGateway(provider));
+        var window = Ui.Run(() => { var w = new SessionsWindow(); w.Show(); return w; });
+        static IEnumerable<Control> All(Control c) => c.Controls.Cast<Control>().SelectMany(x => All(x).Prepend(x));
+        Button? end = null;
+        await Wait.Until(() => (end = Ui.Run(() => All(window).OfType<Button>().FirstOrDefault(b => b.Text == "Encerrar"))) is not null);
+
+        // The confirmation is answered Yes as soon as it opens.
+        var confirmed = Task.Run(() => Wait.Until(() => Ui.Run(() =>
+        {
+            var box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f is not MainWindow && f.Text == "ObdaDor Remotely");
+            box?.Controls.OfType<Button>().First(b => b.Text == "Yes").PerformClick();
+            return box is not null;
+        })));
+        Ui.Run(end!.PerformClick);
+        await confirmed;
+
+        var log = Path.Combine(Remotely.Agent.Tray.Program.PastaDeEstado, "tray-debug.log");
+        await Wait.Until(() => File.Exists(log) && File.ReadAllText(log).Contains("could not end session s-sem-agente"));
+        Ui.Run(window.Dispose);
+        agent.SetValue(null, null);
+    }
+
+    [Fact]
     public async Task AfterTheServiceAnsweredTheFifthMissedProbeHostsTheAgentHere()
     {
         using var host = Host.CreateDefaultBuilder().ConfigureServices((_, services) => Register(services)).Build();

@@ -28,7 +28,7 @@ internal static class DomKeyMapper
             Keys.Menu => "Alt",
             Keys.ControlKey => "Control",
             Keys.ShiftKey => "Shift",
-            Keys.Pause => "PAUSE",
+            Keys.Pause => "Pause",
             Keys.Back => "Backspace",
             Keys.Tab => "Tab",
             Keys.Capital => "CapsLock",
