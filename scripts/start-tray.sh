@@ -8,7 +8,7 @@ set -euo pipefail
 root="$(cd "$(dirname "$0")/.." && pwd)"
 run="$root/.run"
 host="https://localhost:5443"
-tray_dir="$root/001_RemotelyAgentTray/bin/Debug/net48"
+tray_dir="$root/RemotelyAgentTray/bin/Debug/net48"
 server_dll="$root/stubs/Server/bin/Debug/net10.0/Server.dll"
 mkdir -p "$run/downloads"
 
@@ -21,8 +21,8 @@ needs_build() {
 build() {
     dotnet build "$1" -nologo -v q >"$run/build.log" 2>&1 || { cat "$run/build.log"; exit 1; }
 }
-if needs_build "$root/001_RemotelyAgentTray" "$tray_dir/RemotelyAgentTray.exe" || needs_build "$root/stubs/WindowsHost" "$tray_dir/RemotelyAgentTray.exe"; then
-    build "$root/001_RemotelyAgentTray/RemotelyAgentTray.csproj"
+if needs_build "$root/RemotelyAgentTray" "$tray_dir/RemotelyAgentTray.exe" || needs_build "$root/stubs/WindowsHost" "$tray_dir/RemotelyAgentTray.exe"; then
+    build "$root/RemotelyAgentTray/RemotelyAgentTray.csproj"
 fi
 if needs_build "$root/stubs/Server" "$server_dll"; then
     build "$root/stubs/Server/Server.csproj"
