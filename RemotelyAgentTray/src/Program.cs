@@ -1,479 +1,355 @@
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
+using Remotely.Agent.Interfaces;
+using Remotely.Agent.Models;
 using Remotely.Agent.Services;
-using Remotely.Agent.Tray;
-using System;
-using System.Collections.Generic;
-using System.IO;
-using System.IO.Pipes;
-using System.Text;
-using System.Threading;
-using System.Threading.Tasks;
-using System.Windows.Forms;
+using Remotely.Shared.Models;
+using System.Diagnostics;
+using System.Text.Json;
 
-internal static class ApplicationConfiguration
+namespace Remotely.Agent.Tray;
+
+internal static class Program
 {
-    public static void Initialize()
+    /// <summary>
+    /// The GUID suffix keeps these kernel object names from clashing with other programs; all three
+    /// must stay identical across versions or a new build cannot find a running older one.
+    /// </summary>
+    private const string SingleInstanceMutexName = "ObdaDor.RemoteAccess.Tray.SingleInstance.{6F1B0F2A-6C4E-4B7C-9E9E-9B7B7C5A2C11}";
+    private const string ShowWindowEventName = "ObdaDor.RemoteAccess.Tray.ShowWindow.{6F1B0F2A-6C4E-4B7C-9E9E-9B7B7C5A2C11}";
+    private const string AbrirSessaoEventName = "ObdaDor.RemoteAccess.Tray.AbrirSessao.{6F1B0F2A-6C4E-4B7C-9E9E-9B7B7C5A2C11}";
+    private const string StartHiddenSwitch = "--minimized";
+
+    /// <summary>
+    /// Servidor e organizacao padrao gravados no <c>ConnectionInfo.json</c> quando ele ainda nao existe.
+    /// </summary>
+    private const string DefaultServerHost = "https://remote-server.example";
+    private const string DefaultOrganizationId = "00000000-0000-0000-0000-000000000000";
+
+    private static readonly string StateDir = Path.Combine(
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ObdaDor", "RemoteAccess", "State");
+
+    private static readonly string LogPath = Path.Combine(StateDir, "tray-debug.log");
+
+    internal static bool IsServiceMode { get; private set; }
+
+    /// <summary>
+    /// Mostra um balão no tray do Windows (<c>NotifyIcon.BalloonTipText</c>).
+    /// </summary>
+    internal static Action<string, string, Action?>? MostrarBalao { get; set; }
+
+    /// <summary>A versão que o painel avisou estar disponível, esperando o usuário concordar.</summary>
+    internal static UpdateInfo? PendingUpdate { get; set; }
+
+    /// <summary>
+    /// Pede ao agente que instale a atualização. Se isso não for possível e o agente indicar download manual,
+    /// abre o download no navegador como fallback, para que a atualização nunca morra em silêncio.
+    /// </summary>
+    internal static async Task<(bool success, string message)> AtualizarAgora(UpdateInfo update)
     {
-        // SetCompatibleTextRenderingDefault must run before any window is created, so these calls
-        // belong at the very start of the UI thread.
-        Application.EnableVisualStyles();
-        Application.SetCompatibleTextRenderingDefault(false);
-        Application.SetHighDpiMode(HighDpiMode.SystemAware);
+        // Only when the agent reports failure and asks for a manual download is the browser
+        // opened; a plain failure just returns the message.
+        var (sucesso, mensagem, baixarManual) = await Agent.InstalarAtualizacao();
+        if (sucesso)
+        {
+            return (true, mensagem);
+        }
+
+        if (baixarManual)
+        {
+            StartUpdateDownload(update);
+            return (false, $"{mensagem} Abrindo o download no navegador.");
+        }
+
+        return (false, mensagem);
     }
-}
-namespace Remotely.Agent.Tray
-{
-    internal class AdaptiveAgentGateway : IAgentGateway
+
+    /// <summary>Abre o instalador no navegador.</summary>
+    internal static void StartUpdateDownload(UpdateInfo update)
     {
-        private const int FirstProbeMs = 8000;
-        private const int LaterProbeMs = 1500;
-        private static readonly TimeSpan SettledProbeInterval = TimeSpan.FromSeconds(10.0);
-        private const int ProbeFailuresBeforeFallback = 5;
-        private readonly IHost _host;
-        private readonly IAgentGateway _inProcess;
-        private readonly IAgentGateway _service = new ServiceAgentGateway();
-        private readonly SemaphoreSlim _startLock = new SemaphoreSlim(1, 1);
-        private bool _hostStarted;
-        private bool _probedOnce;
-        private DateTime _lastProbeAt;
-        private int _consecutiveProbeFailures;
-        public static bool LastResolvedToService { get; private set; }
-
-        public AdaptiveAgentGateway(IHost host)
+        try
         {
-            _host = host;
-            _inProcess = new InProcessAgentGateway(host.Services);
-            _lastProbeAt = DateTime.MinValue;
+            // UseShellExecute is required so the URL opens in the default browser rather than
+            // being treated as an executable path.
+            Process.Start(new ProcessStartInfo(update.Url) { UseShellExecute = true });
         }
-
-        public async Task<string> GetConnectCode() => await(await Resolve()).GetConnectCode();
-        public async Task<string> RotateSessionPassword() => await(await Resolve()).RotateSessionPassword();
-        public async Task<bool> SetUnattendedPassword(string password) => await(await Resolve()).SetUnattendedPassword(password);
-        public async Task<(bool ok, string mensagem, bool atualizando)> InstalarAtualizacao() => await(await Resolve()).InstalarAtualizacao();
-        public async Task<string> ProgressoDaAtualizacao() => await(await Resolve()).ProgressoDaAtualizacao();
-        public async Task<bool> IsConnected() => await(await Resolve()).IsConnected();
-        public async Task<IReadOnlyList<Remotely.Shared.Models.RemoteSessionInfo>> GetActiveSessions() => await(await Resolve()).GetActiveSessions();
-        public async Task<bool> EndSession(string sessionId) => await(await Resolve()).EndSession(sessionId);
-        public async Task<Remotely.Shared.Models.SessionChatState> GetChatState(long afterId) => await(await Resolve()).GetChatState(afterId);
-        public async Task SendChat(string senderName, string text) => await(await Resolve()).SendChat(senderName, text);
-        public async Task SetTyping(string senderName, bool isTyping) => await(await Resolve()).SetTyping(senderName, isTyping);
-
-        private async Task<IAgentGateway> Resolve()
+        catch (Exception ex)
         {
-            // Once the in-process host has started, every later call stays in-process and the pipe
-            // is never probed again, so the tray cannot switch back to the service for the rest of
-            // the process.
-            if (_hostStarted)
-            {
-                return _inProcess;
-            }
-            // While the service answered recently, calls within 10 seconds of the last probe skip
-            // the pipe check. For example, a probe at 12:00:00 lets calls up to 12:00:09.999 go
-            // straight to the service.
-            if (LastResolvedToService && (DateTime.UtcNow - _lastProbeAt) < SettledProbeInterval)
-            {
-                return _service;
-            }
-            // The first probe waits up to 8000 ms, which gives a service that is still starting
-            // time to open its pipe. Every later probe waits only 1500 ms so a dead pipe does not
-            // stall each UI call for long.
-            int timeout = (_probedOnce ? LaterProbeMs : FirstProbeMs);
-            _probedOnce = true;
-            _lastProbeAt = DateTime.UtcNow;
-            if (await Task.Run(() => AgentGateway.IsServiceRunning(timeout)))
-            {
-                _consecutiveProbeFailures = 0;
-                if (!LastResolvedToService)
-                {
-                    Program.Log("AdaptiveAgentGateway: using the LocalSystem service over IPC.");
-                }
-                LastResolvedToService = true;
-                return _service;
-            }
-            _consecutiveProbeFailures++;
-            // After the service has answered once, a missed probe does not drop straight to
-            // in-process hosting. Only the fifth failure in a row switches over, so failures 1 to
-            // 4 still return the service gateway. Any successful probe resets the count to 0.
-            if (LastResolvedToService && _consecutiveProbeFailures < ProbeFailuresBeforeFallback)
-            {
-                Program.Log($"AdaptiveAgentGateway: pipe did not answer ({_consecutiveProbeFailures}/{ProbeFailuresBeforeFallback}). Staying with the service.");
-                return _service;
-            }
-            if (LastResolvedToService || !_hostStarted)
-            {
-                Program.Log(AgentGateway.IsServiceInstalled()
-                    ? "AdaptiveAgentGateway: the service is installed but its pipe is not answering; hosting the agent here so the device still works."
-                    : "AdaptiveAgentGateway: no service installed; hosting the agent here.");
-            }
-            // Reaching this point without ever having used the service means the very first failed
-            // probe starts the agent here.
-            LastResolvedToService = false;
-            await EnsureInProcessStarted();
-            return _inProcess;
-        }
-
-        private async Task EnsureInProcessStarted()
-        {
-            // This is a double-checked start. The unlocked check keeps the common path cheap, and
-            // the check inside the lock stops two concurrent resolves from starting the host
-            // twice.
-            if (_hostStarted)
-            {
-                return;
-            }
-            await _startLock.WaitAsync();
-            try
-            {
-                if (_hostStarted)
-                {
-                    return;
-                }
-                // _hostStarted is set only after StartAsync returns. If StartAsync throws, the
-                // flag stays false and the next resolve tries again. Resolve still hands back the
-                // in-process gateway in that case.
-                await _host.StartAsync(CancellationToken.None);
-                Program.Log("AdaptiveAgentGateway: host started.");
-                // Agent.Program.Init runs without being awaited, so the first call returns as soon
-                // as the host is up. Calls made before Init finishes may reach services that are
-                // not ready yet. Init failures are only logged.
-                _ = Task.Run(async delegate
-                {
-                    try
-                    {
-                        await Remotely.Agent.Program.Init(_host.Services);
-                        Program.Log("AdaptiveAgentGateway: Agent.Program.Init completed.");
-                    }
-                    catch (Exception ex)
-                    {
-                        Program.Log($"AdaptiveAgentGateway: Agent.Program.Init threw: {ex}");
-                    }
-                });
-                _hostStarted = true;
-            }
-            catch (Exception ex)
-            {
-                Program.Log($"AdaptiveAgentGateway: could not start the in-process host: {ex}");
-            }
-            finally
-            {
-                _startLock.Release();
-            }
+            Log($"StartUpdateDownload: {ex.Message}");
         }
     }
 
-    internal static class AgentGateway
+    internal static void Log(string message)
     {
-        public static bool IsServiceRunning(int timeoutMs = 1000)
+        try
         {
-            try
-            {
-                using NamedPipeClientStream client = new NamedPipeClientStream(".", "zalrenia_tray", PipeDirection.InOut);
-                // Being able to connect counts as running. Disposing the client closes the
-                // connection without sending a request, so the service sees an empty connection
-                // for every probe.
-                client.Connect(timeoutMs);
-                return true;
-            }
-            catch
+            // Logging can run before Main creates the state folder, so the folder is ensured on
+            // every call.
+            Directory.CreateDirectory(StateDir);
+            File.AppendAllText(LogPath, $"{DateTime.Now:HH:mm:ss.fff} {message}{Environment.NewLine}");
+        }
+        catch
+        {
+            // Ignore logging failures.
+        }
+    }
+
+    internal static IAgentGateway? Agent { get; private set; }
+
+    internal static ObdaDorAccount? Account { get; private set; }
+
+    internal static string PastaDeEstado => StateDir;
+
+    private static void EnsureConnectionInfoExists()
+    {
+        // The installed identity wins over any local file, so a local ConnectionInfo.json is only
+        // kept or created when the install directory offers no usable DeviceID.
+        if (AdoptInstalledIdentity())
+        {
+            return;
+        }
+
+        // This relative path resolves against the state folder only because Main sets the working
+        // directory before calling this.
+        if (File.Exists("ConnectionInfo.json"))
+        {
+            return;
+        }
+
+        var info = new ConnectionInfo
+        {
+            Host = DefaultServerHost,
+            OrganizationID = DefaultOrganizationId
+        };
+
+        // The new DeviceID comes from ConnectionInfo itself; the log line records whatever value
+        // it generated.
+        File.WriteAllText("ConnectionInfo.json", JsonSerializer.Serialize(info));
+        Log($"EnsureConnectionInfoExists: created ConnectionInfo.json with new DeviceID={info.DeviceID}.");
+    }
+
+    /// <summary>
+    /// Uma máquina tem um DeviceID só: adota o <c>ConnectionInfo.json</c> da pasta de instalação quando o
+    /// DeviceID dele difere do local.
+    /// </summary>
+    private static bool AdoptInstalledIdentity()
+    {
+        try
+        {
+            var arquivoInstalado = Path.Combine(AppContext.BaseDirectory, "ConnectionInfo.json");
+            if (!File.Exists(arquivoInstalado))
             {
                 return false;
             }
-        }
 
-        public static bool IsServiceInstalled()
-        {
-            try
-            {
-                if (!OperatingSystem.IsWindows())
-                {
-                    return false;
-                }
-                using Microsoft.Win32.RegistryKey? key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("SYSTEM\\CurrentControlSet\\Services\\ZalreNia");
-                // The service counts as installed when its registry key exists. Any access error
-                // is treated as not installed. The result only picks which log message is written.
-                return key != null;
-            }
-            catch
+            // A missing, empty or unreadable installed file returns false so the caller falls back
+            // to the local file or a new one.
+            var instalado = JsonSerializer.Deserialize<ConnectionInfo>(File.ReadAllText(arquivoInstalado));
+            if (instalado is null || string.IsNullOrWhiteSpace(instalado.DeviceID))
             {
                 return false;
             }
-        }
 
-        public static IAgentGateway Create(IServiceProvider services, bool serviceMode)
-        {
-            if (!serviceMode)
+            if (File.Exists("ConnectionInfo.json"))
             {
-                return new InProcessAgentGateway(services);
-            }
-            return new ServiceAgentGateway();
-        }
-    }
-
-    internal class InProcessAgentGateway : IAgentGateway
-    {
-        private readonly IServiceProvider _services;
-
-        public InProcessAgentGateway(IServiceProvider services)
-        {
-            _services = services;
-        }
-
-        /// <summary>
-        /// Services are looked up on every access rather than cached, so they resolve from the
-        /// host's provider at call time.
-        /// </summary>
-        private IAgentHubConnection Connection => _services.GetRequiredService<IAgentHubConnection>();
-
-        private string ServidorConfigurado()
-        {
-            try
-            {
-                IConfigService service = _services.GetRequiredService<IConfigService>();
-                Remotely.Shared.Models.ConnectionInfo cfg = service.GetConnectionInfo();
-                // An empty string stands for an unknown server, both when Host is null and when
-                // the config cannot be read.
-                return cfg.Host ?? string.Empty;
-            }
-            catch (Exception ex)
-            {
-                Program.Log("InProcessAgentGateway: servidor desconhecido: " + ex.Message);
-                return string.Empty;
-            }
-        }
-
-        public Task<string> GetConnectCode() => Connection.GetConnectCode();
-        public Task<string> RotateSessionPassword() => Connection.RotateSessionPassword();
-        public Task<bool> SetUnattendedPassword(string password) => Connection.SetUnattendedPassword(password);
-
-        public async Task<(bool ok, string mensagem, bool atualizando)> InstalarAtualizacao()
-        {
-            string servidor = ServidorConfigurado();
-            // The install runs in the background and the method returns at once with ok true and
-            // atualizando false. Progress has to be polled through ProgressoDaAtualizacao.
-            _ = Task.Run(async delegate
-            {
+                ConnectionInfo? local = null;
                 try
                 {
-                    await AtualizacaoAutomatica.InstalarAsync(servidor, Program.Log, null);
+                    local = JsonSerializer.Deserialize<ConnectionInfo>(File.ReadAllText("ConnectionInfo.json"));
+                }
+                catch (JsonException)
+                {
+                    // A corrupt or empty local file is replaced by the installed one below.
+                }
+                // DeviceIDs are compared case-insensitively; a match leaves the local file
+                // untouched.
+                if (local is not null && string.Equals(local.DeviceID, instalado.DeviceID, StringComparison.OrdinalIgnoreCase))
+                {
+                    return true;
+                }
+
+                Log($"AdoptInstalledIdentity: replacing local DeviceID={local?.DeviceID} with installed DeviceID={instalado.DeviceID}.");
+            }
+            else
+            {
+                Log($"AdoptInstalledIdentity: seeding from install dir, DeviceID={instalado.DeviceID}.");
+            }
+
+            // Overwrites the whole local file, so its host and organization are replaced along
+            // with the DeviceID.
+            File.Copy(arquivoInstalado, "ConnectionInfo.json", overwrite: true);
+            return true;
+        }
+        catch (Exception ex)
+        {
+            Log($"AdoptInstalledIdentity failed: {ex}");
+            return false;
+        }
+    }
+
+    [STAThread]
+    private static void Main(string[] args)
+    {
+        Log("Main started. args=[" + string.Join(" ", args) + "]");
+
+        var startHidden = Array.Exists(args, arg => string.Equals(arg, StartHiddenSwitch, StringComparison.OrdinalIgnoreCase));
+        // The link is read before the mutex check because both the second-instance path and the
+        // first-instance path need it.
+        var linkPedido = SessaoPorProtocolo.LinkNosArgumentos(args);
+
+        using Mutex? singleInstanceMutex = new(initiallyOwned: true, SingleInstanceMutexName, out var createdNew);
+
+        // A second launch never starts the host; it only signals the running instance and exits.
+        if (!createdNew)
+        {
+            if (linkPedido is not null)
+            {
+                // Link de suporte clicado com o tray já aberto: entrega o pedido para a
+                // instância em execução consumi-lo.
+                Log("Another instance is running; handing it the session link.");
+                try
+                {
+                    Directory.CreateDirectory(StateDir);
+                    // The file must be written before the event is set, or the running instance
+                    // could wake and find no link.
+                    File.WriteAllText(SessaoPorProtocolo.CaminhoDoPedido(StateDir), linkPedido);
+                    using var pedido = EventWaitHandle.OpenExisting(AbrirSessaoEventName);
+                    pedido.Set();
                 }
                 catch (Exception ex)
                 {
-                    Program.Log("InstalarAtualizacao: " + ex.Message);
+                    Log("Nao consegui entregar o link para a instancia em execucao: " + ex.Message);
                 }
+
+                return;
+            }
+
+            Log("Another instance is already running. Asking it to show itself.");
+            try
+            {
+                using var existingEvent = EventWaitHandle.OpenExisting(ShowWindowEventName);
+                existingEvent.Set();
+            }
+            catch (WaitHandleCannotBeOpenedException)
+            {
+                // The running instance has not published its event yet. Nothing else to do.
+                Log("The running instance has not published its show-window event yet.");
+            }
+            return;
+        }
+
+        using var showWindowEvent = new EventWaitHandle(initialState: false, EventResetMode.AutoReset, ShowWindowEventName);
+        using var abrirSessaoEvent = new EventWaitHandle(initialState: false, EventResetMode.AutoReset, AbrirSessaoEventName);
+
+        Application.ThreadException += (_, e) =>
+        {
+            Log($"ThreadException: {e.Exception}");
+            MessageBox.Show($"Erro (ThreadException):\n{e.Exception}", "ObdaDor Remotely - Erro");
+        };
+
+        AppDomain.CurrentDomain.UnhandledException += (_, e) =>
+        {
+            Log($"UnhandledException: {e.ExceptionObject}");
+            MessageBox.Show($"Erro (UnhandledException):\n{e.ExceptionObject}", "ObdaDor Remotely - Erro");
+        };
+
+        try
+        {
+            // All mutable files (ConnectionInfo.json, tray-debug.log) live outside the install directory so they are writable
+            // without administrator rights and survive reinstalls and updates.
+            Directory.CreateDirectory(StateDir);
+            // Everything after this relies on relative paths resolving inside the state folder.
+            Directory.SetCurrentDirectory(StateDir);
+            Log($"Working directory set to '{StateDir}'.");
+
+            Account = new ObdaDorAccount(StateDir);
+
+            // Must run before the host is built so the config service reads an existing
+            // ConnectionInfo.json.
+            EnsureConnectionInfoExists();
+
+            ApplicationConfiguration.Initialize();
+            Log("ApplicationConfiguration.Initialize() done.");
+
+            var builder = Host.CreateDefaultBuilder();
+            builder.ConfigureServices((_, s) =>
+            {
+                // The agent's registrations come first so the later IUpdater registration is the
+                // one resolved.
+                Remotely.Agent.Program.RegisterServices(s);
+
+                // Sem atualização pelo SignalR do Remotely: o tray se atualiza pelo próprio agente.
+                s.AddSingleton<IUpdater, NoOpUpdater>();
             });
-            return (ok: true, mensagem: "Baixando a atualização...", atualizando: false);
-        }
 
-        public Task<string> ProgressoDaAtualizacao()
-        {
-            return Task.FromResult(System.Text.Json.JsonSerializer.Serialize(AtualizacaoAutomatica.ProgressoAtual));
-        }
+            using var host = builder.Build();
+            Log("Host built.");
 
-        public Task<bool> IsConnected() => Task.FromResult(Connection.IsConnected);
-
-        private IRemoteSessionRegistry Registry => _services.GetRequiredService<IRemoteSessionRegistry>();
-
-        public Task<IReadOnlyList<Remotely.Shared.Models.RemoteSessionInfo>> GetActiveSessions() => Task.FromResult(Registry.GetActive());
-
-        public async Task<bool> EndSession(string sessionId)
-        {
-            // The hub is told to end the session before the local registry entry is removed. If
-            // the hub call throws, the registry entry is left as it was.
-            await Connection.EndRemoteControlSession(sessionId);
-            return Registry.End(sessionId);
-        }
-
-        private ISessionChatStore ChatStore => _services.GetRequiredService<ISessionChatStore>();
-
-        public Task<Remotely.Shared.Models.SessionChatState> GetChatState(long afterId)
-        {
-            IReadOnlyList<Remotely.Shared.Models.SessionChatMessage> snapshot = ChatStore.GetSince(afterId);
-            Remotely.Shared.Models.SessionChatState result = new Remotely.Shared.Models.SessionChatState
-            {
-                Messages = new List<Remotely.Shared.Models.SessionChatMessage>(snapshot)
-            };
-            result.Typing = new List<string>(ChatStore.GetTyping(Environment.MachineName));
-            return Task.FromResult(result);
-        }
-
-        public Task SendChat(string senderName, string text)
-        {
-            ChatStore.Add(senderName, isMe: false, text);
-            return Task.CompletedTask;
-        }
-
-        public async Task SetTyping(string senderName, bool isTyping)
-        {
-            ChatStore.SetTyping(senderName, isTyping);
-            await Connection.BroadcastChatTyping(senderName, isTyping);
-        }
-    }
-
-    internal class ServiceAgentGateway : IAgentGateway
-    {
-        public async Task<string> GetConnectCode()
-        {
-            string result = await Invoke("GetConnectCode");
-            // When the service returns a blank code, or the call fails, the code published in
-            // ConnectCode.txt next to the executable is used instead.
-            return string.IsNullOrWhiteSpace(result) ? ReadPublishedConnectCode() : result;
-        }
-        public Task<string> RotateSessionPassword() => Invoke("RotateSessionPassword");
-        public async Task<bool> SetUnattendedPassword(string password) => (await InvokeRaw("SetUnattendedPassword", password))?.Success ?? false;
-
-        public async Task<(bool ok, string mensagem, bool atualizando)> InstalarAtualizacao()
-        {
-            TrayIpcResponse response = await InvokeRaw("InstallUpdate");
-            if (response == null)
-            {
-                return (ok: false, mensagem: "O serviço do ObdaDor Remotely não respondeu.", atualizando: true);
-            }
-            // atualizando is simply the inverse of Success, so any refusal from the service is
-            // reported as an update in progress.
-            return (ok: response.Success, mensagem: response.Value ?? string.Empty, atualizando: !response.Success);
-        }
-
-        public Task<string> ProgressoDaAtualizacao() => Invoke("GetUpdateProgress");
-        public async Task<bool> IsConnected()
-        {
-            string raw = await Invoke("IsConnected");
-            // Anything that is not a parsable "true", including a failed call, reads as not
-            // connected.
-            return bool.TryParse(raw, out bool value) && value;
-        }
-
-        public async Task<IReadOnlyList<Remotely.Shared.Models.RemoteSessionInfo>> GetActiveSessions()
-        {
-            string json = await Invoke("GetActiveSessions");
-            if (string.IsNullOrWhiteSpace(json))
-            {
-                return Array.Empty<Remotely.Shared.Models.RemoteSessionInfo>();
-            }
             try
             {
-                // A JSON "null" deserializes to null and becomes an empty list. Malformed JSON is
-                // logged and also yields an empty list.
-                return System.Text.Json.JsonSerializer.Deserialize<List<Remotely.Shared.Models.RemoteSessionInfo>>(json) ?? new List<Remotely.Shared.Models.RemoteSessionInfo>();
+                var config = host.Services.GetRequiredService<IConfigService>();
+                // A warm-up failure is only logged; startup continues so the tray still appears.
+                config.GetConnectionInfo();
+                Log("ConfigService warmed up successfully.");
             }
             catch (Exception ex)
             {
-                Program.Log("AgentGateway: could not read the session list: " + ex.Message);
-                return Array.Empty<Remotely.Shared.Models.RemoteSessionInfo>();
+                Log($"ConfigService warm-up failed: {ex}");
             }
-        }
 
-        public async Task<bool> EndSession(string sessionId) => (await InvokeRaw("EndSession", sessionId))?.Success ?? false;
+            var adaptive = new AdaptiveAgentGateway(host);
+            Agent = adaptive;
+            var standbyAtivo = AgentGateway.IsServiceInstalled();
+            IsServiceMode = standbyAtivo;
+            Log($"Agent gateway: adaptive (servico instalado: {standbyAtivo}).");
 
-        public async Task<Remotely.Shared.Models.SessionChatState> GetChatState(long afterId)
-        {
-            string json = await Invoke("GetChatState", $"{afterId}");
-            if (string.IsNullOrWhiteSpace(json))
+            // Fire-and-forget: exceptions are caught inside so they never surface as unobserved
+            // task errors.
+            _ = Task.Run(async () =>
             {
-                return new Remotely.Shared.Models.SessionChatState();
-            }
-            try
-            {
-                return System.Text.Json.JsonSerializer.Deserialize<Remotely.Shared.Models.SessionChatState>(json) ?? new Remotely.Shared.Models.SessionChatState();
-            }
-            catch (Exception ex)
-            {
-                Program.Log("AgentGateway: could not read the chat log: " + ex.Message);
-                return new Remotely.Shared.Models.SessionChatState();
-            }
-        }
+                // Warm up the gateway in the background so the first request from the UI is fast.
+                try { await adaptive.IsConnected(); Log("Gateway warm-up done."); }
+                catch (Exception ex) { Log($"Gateway warm-up threw: {ex}"); }
+            });
 
-        public Task SendChat(string senderName, string text)
-        {
-            // Sender and text travel as one argument joined by '|', so the service side has to
-            // split on the first separator.
-            return InvokeRaw("SendChat", senderName + "|" + text);
-        }
-
-        public Task SetTyping(string senderName, bool isTyping)
-        {
-            return InvokeRaw("SetTyping", senderName + "|" + (isTyping ? "1" : "0"));
-        }
-
-        private static string ReadPublishedConnectCode()
-        {
-            try
+            // Pedido de suporte pelo link: grava para a instância consumir.
+            if (linkPedido is not null)
             {
-                string path = Path.Combine(AppContext.BaseDirectory, "ConnectCode.txt");
-                if (!File.Exists(path))
+                try
                 {
-                    return string.Empty;
+                    Directory.CreateDirectory(StateDir);
+                    // Written before TrayAppContext is created so the pending link is already on
+                    // disk when the tray starts.
+                    File.WriteAllText(SessaoPorProtocolo.CaminhoDoPedido(StateDir), linkPedido);
                 }
-                return File.ReadAllText(path).Trim();
+                catch (Exception ex)
+                {
+                    Log("Nao consegui registrar o link de sessao: " + ex.Message);
+                }
             }
-            catch (Exception ex)
-            {
-                Program.Log("AgentGateway: could not read the published connect code: " + ex.Message);
-                return string.Empty;
-            }
-        }
 
-        /// <summary>
-        /// Invoke collapses a failed call, a missing response and an unsuccessful response into the
-        /// empty string, so callers cannot tell these cases apart.
-        /// </summary>
-        private static async Task<string> Invoke(string operation, string argument = null)
-        {
-            TrayIpcResponse response = await InvokeRaw(operation, argument);
-            return response?.Success == true ? response.Value : string.Empty;
-        }
-
-        private static TimeSpan EsperaDaResposta(string operation)
-        {
-            // InstallUpdate is allowed 15 minutes to reply because the service answers only after
-            // the install step. Every other operation gets 15 seconds.
-            if (!(operation == "InstallUpdate"))
-            {
-                return TimeSpan.FromSeconds(15.0);
-            }
-            return TimeSpan.FromMinutes(15.0);
-        }
-
-        /// <summary>
-        /// Each call opens its own connection, writes one JSON request line and reads one JSON
-        /// response line. Any exception, timeout or blank reply is logged and returns null.
-        /// </summary>
-        private static async Task<TrayIpcResponse> InvokeRaw(string operation, string argument = null)
-        {
+            // Pelo atalho inicial (--minimized) ou pelo link, o tray sobe sem abrir janela.
+            var iniciarOculto = startHidden || linkPedido is not null;
+            TrayAppContext trayContext = new(host.Services, iniciarOculto, showWindowEvent, abrirSessaoEvent);
             try
             {
-                using NamedPipeClientStream client = new NamedPipeClientStream(".", "zalrenia_tray", PipeDirection.InOut, PipeOptions.Asynchronous);
-                using CancellationTokenSource connectCts = new CancellationTokenSource(TimeSpan.FromSeconds(5.0));
-                // Connecting is capped at 5 seconds, separately from the wait for the reply.
-                await client.ConnectAsync(connectCts.Token);
-                using StreamWriter writer = new StreamWriter(client, new UTF8Encoding(false), 1024, leaveOpen: true)
-                {
-                    AutoFlush = true
-                };
-                using StreamReader reader = new StreamReader(client, Encoding.UTF8, detectEncodingFromByteOrderMarks: true, 1024, leaveOpen: true);
-                TrayIpcRequest request = new TrayIpcRequest
-                {
-                    Operation = operation,
-                    Argument = argument
-                };
-                // AutoFlush makes WriteLineAsync push the request out immediately. Without it the
-                // service would never see the line and the read would wait until its timeout.
-                await writer.WriteLineAsync(System.Text.Json.JsonSerializer.Serialize(request));
-                using CancellationTokenSource readCts = new CancellationTokenSource(EsperaDaResposta(operation));
-                // The reader and writer use leaveOpen, and the pipe itself is closed when the
-                // client is disposed, after both of them.
-                string raw = await reader.ReadLineAsync(readCts.Token);
-                if (string.IsNullOrWhiteSpace(raw))
-                {
-                    return null;
-                }
-                return System.Text.Json.JsonSerializer.Deserialize<TrayIpcResponse>(raw);
+                Log("TrayAppContext constructed. Entering Application.Run.");
+                Application.Run(trayContext);
+                Log("Application.Run returned (exiting).");
+
+                // Stops hosted services only after the message loop ends, blocking until they
+                // finish.
+                host.StopAsync(CancellationToken.None).GetAwaiter().GetResult();
             }
-            catch (Exception ex)
+            finally
             {
-                Program.Log("AgentGateway: IPC call '" + operation + "' failed: " + ex.Message);
-                return null;
+                trayContext?.Dispose();
             }
+        }
+        catch (Exception ex)
+        {
+            Log($"FATAL in Main: {ex}");
+            MessageBox.Show($"Erro fatal:\n{ex}", "ObdaDor Remotely - Erro");
         }
     }
 }
