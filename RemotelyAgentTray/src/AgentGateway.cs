@@ -415,7 +415,7 @@ namespace Remotely.Agent.Tray
         {
             // InstallUpdate is allowed 15 minutes to reply because the service answers only after
             // the install step. Every other operation gets 15 seconds.
-            if (!(operation == "InstallUpdate"))
+            if (operation != "InstallUpdate")
             {
                 return TimeSpan.FromSeconds(15.0);
             }

@@ -488,14 +488,14 @@ public class MainWindow : Form
             {
                 // Sessão não supervisionada não tem senha a exibir: manda a credencial que autorizou,
                 // para a janela reconectar sem pedir nada ao usuário.
-                var ticketCarried = !string.IsNullOrEmpty(password) || ticket is not null;
+                var jaAutorizado = !string.IsNullOrEmpty(password) || ticket is not null;
                 var viewer = new ViewerWindow(
                     baseUrl,
                     sessionId,
                     accessKey,
                     requesterName,
                     $"ObdaDor Remotely - {connectCode}",
-                    ticketCarried)
+                    jaAutorizado)
                 {
                     ReconnectWithPassword = async retryPassword =>
                     {

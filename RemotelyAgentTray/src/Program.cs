@@ -299,9 +299,9 @@ internal static class Program
 
             var adaptive = new AdaptiveAgentGateway(host);
             Agent = adaptive;
-            var standbyAtivo = AgentGateway.IsServiceInstalled();
-            IsServiceMode = standbyAtivo;
-            Log($"Agent gateway: adaptive (servico instalado: {standbyAtivo}).");
+            var servicoInstalado = AgentGateway.IsServiceInstalled();
+            IsServiceMode = servicoInstalado;
+            Log($"Agent gateway: adaptive (servico instalado: {servicoInstalado}).");
 
             // Fire-and-forget: exceptions are caught inside so they never surface as unobserved
             // task errors.
